@@ -19,7 +19,7 @@ namespace Agilent.Physics.Dsp
 		private DspVector	m_chirpV;
 		private DspVector	m_resultsV;
 		private double[]	m_resultsBuffer;
-		private DenseCholesky m_chirpMatrix;
+		private MathNet.Numerics.LinearAlgebra.Factorization.Cholesky<Complex> m_chirpMatrix;
 		private DenseVector m_constraintVector;
 		private DenseVector m_corrV;
 
@@ -372,7 +372,7 @@ namespace Agilent.Physics.Dsp
 					{
 						int k = j - middleTap;
 						double omega = 2.0 * beta * (i1 - k);
-						Complex z = Complex.Exp(Complex.ImaginaryOne * (beta * (k * k - i1 * i1) - omega * offset));
+						Complex z = Complex.Exp(Complex.ImaginaryOne * (beta * (k * k - i1 * i1) + omega * offset));
 
                         R[i, j] = Constraints[i, j] + (Complex)CSinc(omega, m_signalPoints) * z;
                         R[j, i] = Complex.Conjugate(R[i, j]);
@@ -385,7 +385,7 @@ namespace Agilent.Physics.Dsp
                 PhysicsTrace.Trace(m_primaryTraceLevel, string.Format("Chirp Matrix Condition = {0:E6}", R.ConditionNumber().Magnitude));
 			}
 
-			m_chirpMatrix = new DenseCholesky(R);
+			m_chirpMatrix = R.Cholesky();
 		}
 
 		private DenseMatrix CreateConstraintMatrix(double beta)
@@ -415,7 +415,7 @@ namespace Agilent.Physics.Dsp
 					}
 				}
 
-				DenseVector constraintValues = new DenseVector(numConstraints, 1);
+				DenseVector constraintValues = DenseVector.Create(numConstraints, 1);
 				m_constraintVector = m_weight * m_constraint * (DenseMatrix)C.ConjugateTranspose() * constraintValues;
 				C = m_weight * (DenseMatrix)C.ConjugateTranspose() * C;
 			}

@@ -174,9 +174,9 @@ namespace Agilent.Physics.Dsp
                             lock (lockObject)
                             {
                                 sum += val;
-                                // ysum is added again for every j from 0 to i, so for row i the
-                                // right-hand side collects i+1 copies of the weighted projection.
-                                ysum += yval;
+                                // ysum takes the weighted projection on the first j only, so
+                                // row i of the right-hand side holds it once.
+                                ysum += j == 0 ? yval : 0;
                             }
                         });
 
