@@ -21,7 +21,7 @@ namespace Agilent.Physics.Dsp.Example
             const int order = 8;
             double[] frequencies = Enumerable.Range(0, 32).Select(i => i * Fs / 2 / 31).ToArray();
             double[] magnitudes = frequencies.Select(f => 1 / (1 + Math.Pow(f / 200, 4))).ToArray();
-            Complex[] taps = FilterDesign.MagnitudeFilterFit(new ArraySegmentEx<double>(frequencies), new ArraySegmentEx<double>((double[])magnitudes.Clone()), Fs, order, false);
+            Complex[] taps = FilterDesign.MagnitudeFilterFit(new ArraySegmentEx<double>(frequencies), new ArraySegmentEx<double>(magnitudes), Fs, order, false);
 
             // RealFilter takes the centre tap, then the (re, im) pair of each tap on the positive side.
             double[] realTaps = new double[2 * order + 1];
