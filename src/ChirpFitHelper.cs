@@ -101,7 +101,7 @@ namespace Agilent.Physics.Dsp
 
 			int points = signal.Points - m_signalPoints;	
 
-			for (int start = 0; start < points; start++)
+			for (int start = 0; start <= points; start++)
 			{
 				DspVector signalV = CreateDspVector(signal, start);
 
@@ -148,7 +148,7 @@ namespace Agilent.Physics.Dsp
 		public int CrossCorrelateSignal(DspVector signal, int start, out double currMaxTap)
 		{
 			// The start is clamped so that the m_signalPoints window stays inside the signal.
-			start = Math.Min(signal.Points - m_signalPoints, start);
+			start = Math.Max(0, Math.Min(signal.Points - m_signalPoints, start));
 
 			DspVector signalV = CreateDspVector(signal, start);
 
@@ -262,7 +262,7 @@ namespace Agilent.Physics.Dsp
 
 			tapMagnitudeSquareSum *= m_signalPoints;
 
-			int start = Math.Min(signal.Points - m_signalPoints, m_start + adjust);
+			int start = Math.Max(0, Math.Min(signal.Points - m_signalPoints, m_start + adjust));
 			reconstructed.Unary_SubVector(signal, start, m_signalPoints);
 			reconstructed.Binary_Subtract(reconstructed, temp);
 			// measure the noise by comparing the received signal with the reconstructed -- they should be the same

@@ -101,6 +101,13 @@ namespace Agilent.Physics.Dsp.Tests
             Assert.True(helper.FineAdjust(signal, out adjust, out maxTap));
             Assert.Equal(-1, adjust);
 
+            // A chirp that began one sample before the data: from start 0 the adjustment points
+            // before the signal, so the start stays at 0 and the fine tune reports the failure.
+            DspVector early = new DspVector(signal.Data.Skip(2 * (Start + 1)).ToArray(), true);
+            helper.Start = 0;
+            Assert.False(helper.FineAdjust(early, out adjust, out maxTap));
+            Assert.Equal(-1, adjust);
+
             // SetMaxTap takes the peak of the last correlation as the reference instead.
             helper.CrossCorrelateSignal(signal, Start + 1, out maxTap);
             helper.SetMaxTap();
