@@ -1,7 +1,7 @@
 using System;
 using System.Numerics;
 using System.Threading.Tasks;
-using MathNet.Numerics.LinearAlgebra.Complex.Factorization;
+using MathNet.Numerics.LinearAlgebra.Factorization;
 using MathNet.Numerics.LinearAlgebra.Complex;
 using Agilent.SA.BackusDsp;
 using Agilent.Common.MemoryManager;
@@ -19,7 +19,7 @@ namespace Agilent.Physics.Dsp
 		private DspVector	m_chirpV;
 		private DspVector	m_resultsV;
 		private double[]	m_resultsBuffer;
-		private MathNet.Numerics.LinearAlgebra.Factorization.Cholesky<Complex> m_chirpMatrix;
+		private Cholesky<Complex> m_chirpMatrix;
 		private DenseVector m_constraintVector;
 		private DenseVector m_corrV;
 
@@ -160,7 +160,7 @@ namespace Agilent.Physics.Dsp
 				DspVector chirpV = CreateDspVector(m_chirpV, n);
 				m_resultsV.Binary_DotProduct(chirpV, signalV);
 
-				m_corrV[n] = new System.Numerics.Complex(m_resultsBuffer[0], m_resultsBuffer[1]);
+				m_corrV[n] = new Complex(m_resultsBuffer[0], m_resultsBuffer[1]);
 
 				double currMag = m_corrV[n].Magnitude;
 				if (currMag > maxMag)
@@ -226,7 +226,7 @@ namespace Agilent.Physics.Dsp
 			// The cross-correlation is scaled so that the middle tap becomes m_signalPoints, which
 			// puts it on the same scale as the constraint vector; the solved taps are divided by
 			// the same factor afterwards.
-			System.Numerics.Complex denom = (System.Numerics.Complex)m_signalPoints / vec[middleTap];
+			Complex denom = m_signalPoints / vec[middleTap];
 			vec = (DenseVector)(denom * vec + m_constraintVector);
 
             DenseVector coefficients = (DenseVector)m_chirpMatrix.Solve(vec);
@@ -304,13 +304,11 @@ namespace Agilent.Physics.Dsp
 			MemoryManager.ClearSegment(temp.ArraySegmentDouble);
 		}
 
-        public System.Numerics.Complex NormalizeCoefficient()
+        public Complex NormalizeCoefficient()
         {
             int middleTap = m_order >> 1;
-            System.Numerics.Complex normalized = m_corrV[middleTap];
             // This returns a unit phasor that rotates the middle tap's phase to zero.
-            normalized = System.Numerics.Complex.FromPolarCoordinates(1, -normalized.Phase);
-            return normalized;
+            return Complex.FromPolarCoordinates(1, -m_corrV[middleTap].Phase);
         }
 
 		private void CreateIdealChirp(ArraySegmentEx<double> chirpBuffer, int corrPoints, double beta, double offset)
@@ -366,7 +364,7 @@ namespace Agilent.Physics.Dsp
 					{
                         // The inner product of a shifted unit chirp with itself over the window is
                         // exactly m_signalPoints.
-                        R[i, i] = Constraints[i, i] + (Complex)m_signalPoints;
+                        R[i, i] = Constraints[i, i] + m_signalPoints;
 					}
 					else
 					{
@@ -374,7 +372,7 @@ namespace Agilent.Physics.Dsp
 						double omega = 2.0 * beta * (i1 - k);
 						Complex z = Complex.Exp(Complex.ImaginaryOne * (beta * (k * k - i1 * i1) + omega * offset));
 
-                        R[i, j] = Constraints[i, j] + (Complex)CSinc(omega, m_signalPoints) * z;
+                        R[i, j] = Constraints[i, j] + CSinc(omega, m_signalPoints) * z;
                         R[j, i] = Complex.Conjugate(R[i, j]);
 					}
                 });
