@@ -283,11 +283,11 @@ namespace Agilent.Physics.Dsp
 			{
 				// This is the decimation stride for the error vectors; for example 1001 points and
 				// sz 11 give a stride of 100. sz must be greater than 1.
-				int  lcm = (m_signalPoints-1) / (sz - 1);
+				int stride = (m_signalPoints-1) / (sz - 1);
 				magError = new double[sz];
 				phaseError= new double[sz];
 
-				for (int k = 0, pos = 0; k < m_signalPoints && pos < sz; k += lcm, pos++)
+				for (int k = 0, pos = 0; k < m_signalPoints && pos < sz; k += stride, pos++)
 				{
 					Agilent.CommonBaseband.DspLib.Complex v = new Agilent.CommonBaseband.DspLib.Complex(reconstructed.ArraySegmentDouble[2 * k], reconstructed.ArraySegmentDouble[2 * k + 1]).Log(Agilent.CommonBaseband.DspLib.Complex.LogBase.Two, Agilent.CommonBaseband.DspLib.Complex.LogAngle.Degree);
 
