@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Mapack;
-using Agilent.Physics.AdvancedMath;
 using Agilent.Common.MemoryManager;
 using Agilent.CommonBaseband.DspLib;
 
@@ -383,7 +382,7 @@ namespace Agilent.Physics.Dsp
         {
             int len = filter.Length;
 
-            // Axx
+            // Filter every second tap, from delay on, with the half-band filter.
             for (int k = 0, i = delay; k < len; k += 2, i += 2)
             {
                 while (i >= len)
@@ -406,7 +405,8 @@ namespace Agilent.Physics.Dsp
                 filter[i] = ac;
             }
 
-            // Cxx
+            // Pack the filtered taps around delay, one apart, and clear the taps past a quarter
+            // of the length on each side.
             int mid = len >> 1;
 
             // odd or even DQPSK filter
