@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Agilent.CommonBaseband.DspLib;
 
 namespace Agilent.Physics.Dsp
@@ -189,7 +188,7 @@ namespace Agilent.Physics.Dsp
             {
                 // Even offsets from the centre contribute only through the centre tap of the
                 // half-band filter, whose weight here is 1.
-                Complex sum = k < m_size ? m_taps[k] : (Complex)0.0;
+                Complex sum = k < m_size ? m_taps[k] : 0.0;
 
                 for (int n = 0; n < numTaps; ++n)
                 {
@@ -199,10 +198,10 @@ namespace Agilent.Physics.Dsp
                     int tapIndexPositive = k + tapOffsetFromCenter;
                     int tapIndexNegative = k - tapOffsetFromCenter;
 
-                    Complex tapPositive = tapIndexPositive < m_size ? m_taps[tapIndexPositive] : (Complex)0.0;
+                    Complex tapPositive = tapIndexPositive < m_size ? m_taps[tapIndexPositive] : 0.0;
                     // A negative index reads the mirrored tap conjugated, since h(-n) =
                     // conj(h(n)); indices past m_size on either side count as zero.
-                    Complex tapNegative = tapIndexNegative >= 0 ? (tapIndexNegative < m_size ? m_taps[tapIndexNegative] : (Complex)0.0) : (-tapIndexNegative < m_size ? m_taps[-tapIndexNegative].Conj() : (Complex)0.0);
+                    Complex tapNegative = tapIndexNegative >= 0 ? (tapIndexNegative < m_size ? m_taps[tapIndexNegative] : 0.0) : (-tapIndexNegative < m_size ? m_taps[-tapIndexNegative].Conj() : 0.0);
 
                     sum += 2*filterTap * (tapPositive + tapNegative);
                 }
